@@ -52,6 +52,74 @@ namespace SlotMachines.Machines
             ApplyStatus(CharacterAfflictions.STATUSTYPE.Injury, price, "Preis", ignoreSkeleton: true);
         }
 
+        /// <summary>Zahlt das Ergebnis eines Zugs an den Ziehenden aus: Items fuer Gewinne, sonst
+        /// Buff oder Fluch auf die lokale Figur. Am Flughafen nur Items, keine Effekte.</summary>
+        public static void ApplyOutcome(SlotMachine machine, SlotOutcome outcome)
+        {
+            // Eigener RNG fuer jede Auszahlung.
+            var rng = new System.Random(Environment.TickCount * 31 ^ machine.Id);
+            MachineTier tier = machine.Tier;
+            switch (outcome)
+            {
+                case SlotOutcome.SmallWin: GrantItems(machine, TierInfo.LowerPool(tier), 1, rng); return;
+                case SlotOutcome.Win: GrantItems(machine, TierInfo.MainPool(tier), 1, rng); return;
+                case SlotOutcome.BigWin:
+                    GrantItems(machine, TierInfo.MainPool(tier), 1, rng);
+                    GrantItems(machine, TierInfo.LowerPool(tier), 1, rng, startIndex: 1);
+                    return;
+                case SlotOutcome.Jackpot:
+                    GrantItems(machine, TierInfo.JackpotPool(tier), 1, rng);
+                    GrantItems(machine, TierInfo.MainPool(tier), 2, rng, startIndex: 1);
+                    return;
+                case SlotOutcome.Blank:
+                    SlotLog.Debug($"[Reward] Maschine {machine.Id}: Niete.");
+                    return;
+            }
+
+            if (machine.IsAirport)
+            {
+                SlotLog.Info($"[Reward] Flughafen: {outcome} ohne Effekt (Freispiele: kein Preis, Items ja, Effekte nein).");
+                return;
+            }
+            Character c = Character.localCharacter;
+            if (c == null) return;
+
+            switch (outcome)
+            {
+                case SlotOutcome.Heal: ApplyStatus(CharacterAfflictions.STATUSTYPE.Injury, -0.25f, "Heilung"); break;
+                case SlotOutcome.BuffStamina: AddAffliction(c, new Affliction_InfiniteStamina { totalTime = 15f }, "Endlose Ausdauer"); break;
+                case SlotOutcome.BuffBonusStamina:
+                    c.AddExtraStamina(0.25f);
+                    SlotLog.Info("[Reward] Extra-Ausdauer +0.25.");
+                    break;
+                case SlotOutcome.BuffSpeed: AddAffliction(c, new Affliction_FasterBoi { totalTime = 20f }, "Tempo"); break;
+                case SlotOutcome.BuffLowGravity: AddAffliction(c, new Affliction_LowGravity { totalTime = 20f }, "Schwerelos"); break;
+                case SlotOutcome.Curse: GrantCurseItems(machine, 1, rng); break;
+                case SlotOutcome.BigCurse:
+                    GrantCurseItems(machine, 2, rng);
+                    ApplyStatus(CharacterAfflictions.STATUSTYPE.Curse, 0.1f, "Grosser Fluch");
+                    break;
+                case SlotOutcome.Poison: ApplyStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.25f, "Gift"); break;
+                case SlotOutcome.Drowsy: ApplyStatus(CharacterAfflictions.STATUSTYPE.Drowsy, 0.3f, "Muedigkeit"); break;
+                case SlotOutcome.Blind: AddAffliction(c, new Affliction_Blind { totalTime = 15f }, "Blind"); break;
+                case SlotOutcome.Chaos: AddAffliction(c, new Affliction_Chaos(), "Chaos"); break;
+                case SlotOutcome.Skeleton:
+                    c.data.isSkeleton = true;
+                    SlotLog.Info("[Reward] Skelett.");
+                    break;
+                case SlotOutcome.Death:
+                    SlotLog.Info("[Reward] Tod.");
+                    c.DieInstantly();
+                    break;
+            }
+        }
+
+        private static void AddAffliction(Character c, Affliction affliction, string reason)
+        {
+            c.refs.afflictions.AddAffliction(affliction);
+            SlotLog.Info($"[Reward] {reason}: {affliction.GetType().Name} ({affliction.totalTime:F0} s).");
+        }
+
         /// <summary>Wendet eine Statusaenderung auf die lokale Figur an und protokolliert das Ergebnis.</summary>
         private static void ApplyStatus(CharacterAfflictions.STATUSTYPE type, float amount, string reason, bool ignoreSkeleton = false)
         {

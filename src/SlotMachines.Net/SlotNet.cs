@@ -106,7 +106,7 @@ namespace SlotMachines.Net
         /// antwortet nur dieser eine Client; so richtet sich ein spaet beigetretener Scout ein, ohne dass
         /// alle anderen ihren fertigen Aufbau noch einmal neu aufbauen.
         /// </summary>
-        public static void SendLayout(string sceneName, IReadOnlyList<MachinePlacer.Placement> layout, int targetActor)
+        public static void SendLayout(string sceneName, IReadOnlyList<MachinePlacer.Placement> layout, int targetActor = 0)
         {
             if (!InRoom || layout == null || (layout.Count == 0 && targetActor <= 0)) return;
             try

@@ -13,7 +13,7 @@ public static class OutcomeTable
     // Weight per outcome, per tier.
     private static readonly Dictionary<MachineTier, (SlotOutcome outcome, int weight)[]> Tables = new()
     {
-        [MachineTier.Rickety] = new[]
+        [MachineTier.Rusty] = new[]
         {
             (SlotOutcome.Blank, 30), (SlotOutcome.SmallWin, 26), (SlotOutcome.Win, 14), (SlotOutcome.BigWin, 4),
             (SlotOutcome.Jackpot, 1), (SlotOutcome.Heal, 3), (SlotOutcome.BuffStamina, 2), (SlotOutcome.BuffSpeed, 2),
@@ -21,7 +21,7 @@ public static class OutcomeTable
             (SlotOutcome.Curse, 7), (SlotOutcome.BigCurse, 2), (SlotOutcome.Poison, 2), (SlotOutcome.Drowsy, 2), (SlotOutcome.Blind, 1),
             (SlotOutcome.Chaos, 0), (SlotOutcome.Skeleton, 0), (SlotOutcome.Death, 0),
         },
-        [MachineTier.Old] = new[]
+        [MachineTier.Bronze] = new[]
         {
             (SlotOutcome.Blank, 27), (SlotOutcome.SmallWin, 22), (SlotOutcome.Win, 16), (SlotOutcome.BigWin, 5),
             (SlotOutcome.Jackpot, 2), (SlotOutcome.Heal, 3), (SlotOutcome.BuffStamina, 3), (SlotOutcome.BuffSpeed, 2),
@@ -29,7 +29,7 @@ public static class OutcomeTable
             (SlotOutcome.Curse, 7), (SlotOutcome.BigCurse, 3), (SlotOutcome.Poison, 2), (SlotOutcome.Drowsy, 2), (SlotOutcome.Blind, 1),
             (SlotOutcome.Chaos, 1), (SlotOutcome.Skeleton, 0), (SlotOutcome.Death, 0),
         },
-        [MachineTier.Sturdy] = new[]
+        [MachineTier.Silver] = new[]
         {
             (SlotOutcome.Blank, 24), (SlotOutcome.SmallWin, 18), (SlotOutcome.Win, 18), (SlotOutcome.BigWin, 7),
             (SlotOutcome.Jackpot, 3), (SlotOutcome.Heal, 3), (SlotOutcome.BuffStamina, 3), (SlotOutcome.BuffSpeed, 3),
@@ -37,7 +37,7 @@ public static class OutcomeTable
             (SlotOutcome.Curse, 7), (SlotOutcome.BigCurse, 4), (SlotOutcome.Poison, 2), (SlotOutcome.Drowsy, 2), (SlotOutcome.Blind, 2),
             (SlotOutcome.Chaos, 2), (SlotOutcome.Skeleton, 1), (SlotOutcome.Death, 1),
         },
-        [MachineTier.Reinforced] = new[]
+        [MachineTier.Gold] = new[]
         {
             (SlotOutcome.Blank, 22), (SlotOutcome.SmallWin, 14), (SlotOutcome.Win, 19), (SlotOutcome.BigWin, 9),
             (SlotOutcome.Jackpot, 4), (SlotOutcome.Heal, 3), (SlotOutcome.BuffStamina, 3), (SlotOutcome.BuffSpeed, 3),
@@ -45,7 +45,7 @@ public static class OutcomeTable
             (SlotOutcome.Curse, 6), (SlotOutcome.BigCurse, 5), (SlotOutcome.Poison, 2), (SlotOutcome.Drowsy, 1), (SlotOutcome.Blind, 2),
             (SlotOutcome.Chaos, 3), (SlotOutcome.Skeleton, 1), (SlotOutcome.Death, 2),
         },
-        [MachineTier.Master] = new[]
+        [MachineTier.Diamond] = new[]
         {
             (SlotOutcome.Blank, 18), (SlotOutcome.SmallWin, 10), (SlotOutcome.Win, 20), (SlotOutcome.BigWin, 12),
             (SlotOutcome.Jackpot, 6), (SlotOutcome.Heal, 3), (SlotOutcome.BuffStamina, 3), (SlotOutcome.BuffSpeed, 3),
