@@ -6,6 +6,7 @@ using Photon.Realtime;
 using SlotMachines;
 using SlotMachines.Machines;
 using SlotMachines.Placement;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
@@ -41,7 +42,7 @@ namespace PeakHost
         public const float Frame = 0.05f;
         private static GameObject _level;
 
-        /// <summary>Boden, Item-Datenbank, SFX-Mixergruppe und die lokale Figur in einem Offline-Raum.</summary>
+        /// <summary>Boden, Item-Datenbank, Schrift, SFX-Mixergruppe und die lokale Figur in einem Offline-Raum.</summary>
         public static void Build()
         {
             GameObject ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -70,6 +71,7 @@ namespace PeakHost
                 db.itemLookup[(ushort)i] = prefab.AddComponent<Item>();
             }
 
+            ScriptableObject.CreateInstance<TMP_FontAsset>().name = "DarumaDropOne-Regular SDF";
             var mixer = new AudioMixer("MasterMixer");
             mixer.SetFloat("SFXVolume", 0f);
             new AudioMixerGroup(mixer, "Master");
