@@ -16,7 +16,7 @@ namespace SlotMachines.Localization
         public static void Initialize()
         {
             _current = Pick();
-            SlotLog.Info("[Loc] Sprache: " + (_current == German ? "Deutsch" : "Englisch") + ".");
+            SlotLog.Info("[Loc] Sprache: " + LanguageName + ".");
         }
 
         /// <summary>Sprache neu bestimmen; nur bei einem Wechsel werden die Maschinentexte erneuert.</summary>
@@ -25,7 +25,7 @@ namespace SlotMachines.Localization
             Dictionary<string, string> next = Pick();
             if (next == _current) return;
             _current = next;
-            SlotLog.Info("[Loc] Sprache gewechselt: " + (_current == German ? "Deutsch" : "Englisch") + ".");
+            SlotLog.Info("[Loc] Sprache gewechselt: " + LanguageName + ".");
             LanguageChanged?.Invoke();
         }
 
@@ -34,6 +34,8 @@ namespace SlotMachines.Localization
             if (!_current.TryGetValue(key, out string text) && !English.TryGetValue(key, out text)) return key;
             return args != null && args.Length > 0 ? string.Format(CultureInfo.InvariantCulture, text, args) : text;
         }
+
+        private static string LanguageName => _current == German ? "Deutsch" : "Englisch";
 
         private static Dictionary<string, string> Pick() =>
             LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.German ? German : English;
