@@ -192,7 +192,7 @@ namespace SlotMachines.Machines
             get
             {
                 return _lose ?? (_lose = Build("PeakSlots_Lose", 0.70f, (t, d) =>
-                    Saw(Mathf.Lerp(170f, 85f, t / d), t) * Env(t, 0.01f, 0.6f, 3f) * 0.45f));
+                    Saw(Mathf.Lerp(170f, 85f, t / (2f * d)), t) * Env(t, 0.01f, 0.6f, 3f) * 0.45f));
             }
         }
 
@@ -203,8 +203,9 @@ namespace SlotMachines.Machines
             {
                 return _curse ?? (_curse = Build("PeakSlots_Curse", 1.4f, (t, d) =>
                 {
-                    // Zwei leicht verstimmte Sinustoene mit Tremolo.
-                    float f = Mathf.Lerp(240f, 95f, t / d);
+                    // Zwei leicht verstimmte Sinustoene mit Tremolo. f ist das Mittel der bis t
+                    // gespielten Frequenzen: so sinkt der Ton gleichmaessig von 240 auf 95 Hz.
+                    float f = Mathf.Lerp(240f, 95f, t / (2f * d));
                     float saw = Mathf.Sin(2 * Mathf.PI * f * t);
                     float saw2 = Mathf.Sin(2 * Mathf.PI * (f * 1.06f) * t);
                     float trill = 0.6f + 0.4f * Mathf.Sin(2 * Mathf.PI * 9f * t);
@@ -234,7 +235,7 @@ namespace SlotMachines.Machines
             get
             {
                 return _death ?? (_death = Build("PeakSlots_Death", 1.8f, (t, d) =>
-                    (Saw(Mathf.Lerp(110f, 40f, t / d), t) * 0.5f + Noise(t) * 0.15f)
+                    (Saw(Mathf.Lerp(110f, 40f, t / (2f * d)), t) * 0.5f + Noise(t) * 0.15f)
                     * Env(t, 0.05f, 1.5f, 1.5f) * 0.8f));
             }
         }

@@ -25,13 +25,16 @@ public static class SlotMachineBuilder
             var prefab = BundleAssets.MachinePrefab;
             if (prefab != null)
             {
+                GameObject halfBuilt = null;
                 try
                 {
-                    return BuildFromPrefab(prefab, id, tier, position, rotation, airport);
+                    return BuildFromPrefab(prefab, id, tier, position, rotation, airport, out halfBuilt);
                 }
                 catch (Exception ex)
                 {
                     SlotLog.Error($"[Builder] Bundle-Modell fehlgeschlagen, Fallback auf Primitive: {ex}");
+                    // Das halb gebaute Modell bleibt nicht neben dem Fallback an derselben Stelle stehen.
+                    if (halfBuilt != null) UnityEngine.Object.Destroy(halfBuilt);
                 }
             }
         }
@@ -41,9 +44,9 @@ public static class SlotMachineBuilder
     // --- Bundle-Modell ------------------------------------------------
 
     private static SlotMachine BuildFromPrefab(GameObject prefab, int id, MachineTier tier, Vector3 position,
-        Quaternion rotation, bool airport)
+        Quaternion rotation, bool airport, out GameObject root)
     {
-        GameObject root = UnityEngine.Object.Instantiate(prefab, position, rotation);
+        root = UnityEngine.Object.Instantiate(prefab, position, rotation);
         root.name = $"PeakSlots_Machine_{id}_{tier}";
         SetLayerRecursive(root.transform, LayerMask.NameToLayer("Default"));
 

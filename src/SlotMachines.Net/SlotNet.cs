@@ -296,7 +296,7 @@ namespace SlotMachines.Net
                 if (view != null)
                 {
                     Vector3 force = machine.PayoutForward * 1.6f + Vector3.up * 1.4f;
-                    view.RPC("ApplyForceRPC", RpcTarget.AllBuffered, force, Random.onUnitSphere * 0.4f);
+                    view.RPC("ApplyForceRPC", RpcTarget.All, force, Random.onUnitSphere * 0.4f);
                 }
                 SlotLog.Info($"[Net] Item '{itemName}' an Maschine {machineId} ausgezahlt.");
             }
