@@ -49,7 +49,7 @@ namespace SlotMachines
         {
             Instance = this;
             Log = Logger;
-            Log.LogInfo($"{PluginName} {Plugin.DisplayVersion} geladen.");
+            Log.LogInfo($"{PluginName} {DisplayVersion} geladen.");
 
             InitializeConfig();
             Localization.Loc.Initialize();

@@ -147,7 +147,7 @@ namespace SlotMachines.Machines
                 }
 
                 RememberItem(name);
-                SlotLog.Info("[Reward] " + Loc.T("msg.item", new object[] { "Spieler", name }));
+                SlotLog.Info("[Reward] " + Loc.T("msg.item", "Spieler", name));
                 SlotNet.RequestItemSpawn(machine.Id, name, startIndex + i);
             }
         }
@@ -176,12 +176,12 @@ namespace SlotMachines.Machines
         public static List<(string Name, Rarity Rarity)> PoolItems()
         {
             EnsureItems();
-            List<(string, Rarity)> list = new List<(string, Rarity)>();
+            List<(string Name, Rarity Rarity)> list = new List<(string Name, Rarity Rarity)>();
             if (_items == null) return list;
             foreach (var i in _items) list.Add((i.Name, i.Rarity));
-            list.Sort((a, b) => a.Item2 != b.Item2
-                ? a.Item2.CompareTo(b.Item2)
-                : string.Compare(a.Item1, b.Item1, StringComparison.OrdinalIgnoreCase));
+            list.Sort((a, b) => a.Rarity != b.Rarity
+                ? a.Rarity.CompareTo(b.Rarity)
+                : string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
             return list;
         }
 

@@ -74,7 +74,7 @@ namespace SlotMachines.Machines
         /// <summary>Grundhelligkeit des Scheinwerfers; das Lichtmuster skaliert diesen Wert.</summary>
         private float _marqueeLightBase = 1.5f;
         /// <summary>Ziel-Hebelstellung aktuell.</summary>
-        private float _leverTarget = SlotMachine.LeverIdleAngle;
+        private float _leverTarget = LeverIdleAngle;
 
         private float _leverAngle = LeverIdleAngle;
         private readonly float[] _reelAngles = new float[3];
@@ -107,7 +107,7 @@ namespace SlotMachines.Machines
             // Walzen zufällig im Bereitschaftszustand einrasten lassen.
             for (int i = 0; i < 3; i++)
             {
-                _reelAngles[i] = AngleForSymbol((SlotSymbol)(byte)UnityEngine.Random.Range(0, 9));
+                _reelAngles[i] = AngleForSymbol((SlotSymbol)UnityEngine.Random.Range(0, 9));
                 ApplyReelAngle(i);
             }
 

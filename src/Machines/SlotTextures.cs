@@ -24,7 +24,7 @@ namespace SlotMachines.Machines
                         // Feldkoordinaten -1..1, v zeigt nach oben.
                         float u = (x + 0.5f) / Cell * 2f - 1f;
                         float v = (y + 0.5f) / Cell * 2f - 1f;
-                        pixels[(s * Cell + y) * Cell + x] = Shade((SlotSymbol)(byte)s, u, v) ?? Background;
+                        pixels[(s * Cell + y) * Cell + x] = Shade((SlotSymbol)s, u, v) ?? Background;
                     }
             var tex = new Texture2D(Cell, Cell * 9) { name = "PeakSlots_ReelStrip" };
             tex.SetPixels(pixels);

@@ -178,12 +178,12 @@ namespace SlotMachines.Machines
         public static MachineTier Roll(System.Random rng)
         {
             int total = 0;
-            for (int i = 0; i < Count; i++) total += SpawnWeight((MachineTier)(byte)i);
+            for (int i = 0; i < Count; i++) total += SpawnWeight((MachineTier)i);
             int pick = rng.Next(total);
             for (int i = 0; i < Count; i++)
             {
-                pick -= SpawnWeight((MachineTier)(byte)i);
-                if (pick < 0) return (MachineTier)(byte)i;
+                pick -= SpawnWeight((MachineTier)i);
+                if (pick < 0) return (MachineTier)i;
             }
             return MachineTier.Rusty;
         }
