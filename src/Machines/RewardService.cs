@@ -186,7 +186,7 @@ namespace SlotMachines.Machines
         }
 
         /// <summary>Zuletzt vergebene Gewinnitems (max. <see cref="RecentItemMemory"/>).
-        /// <see cref="PickItem"/> meidet sie, solange andere Items verfuegbar sind (Spec 8.1).</summary>
+        /// <see cref="PickItem"/> meidet sie, solange andere Items verfuegbar sind.</summary>
         private static readonly List<string> _recentItems = new List<string>();
 
         private static void RememberItem(string name)
@@ -227,7 +227,7 @@ namespace SlotMachines.Machines
             if (pool.Count == 0) return null;
 
             // Bevorzugt ein seit den letzten Gewinnen nicht vergebenes Item - Duplikate
-            // sind danach nur als Notloesung moeglich (Pool ausgeschoepft) (Spec 8.1).
+            // sind danach nur als Notloesung moeglich (Pool ausgeschoepft).
             if (_recentItems.Count > 0)
             {
                 List<ItemEntry> fresh = pool.FindAll(c => !_recentItems.Contains(c.Name));

@@ -488,8 +488,8 @@ namespace SlotMachines.Machines
             }
 
             State = MachineState.Cooldown;
-            _cooldownUntil = Time.time + 2.5f;
-            _messageUntil = Time.time + 7f;
+            _cooldownUntil = Time.time + CooldownSeconds;
+            _messageUntil = Time.time + MessageHoldSeconds;
             _spin = null;
         }
 
@@ -594,7 +594,7 @@ namespace SlotMachines.Machines
 
         public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
 
-        public float GetInteractTime(Character interactor) => 0.7f;   // kurzer Zug-Moment; das Ergebnis bleibt ein Überraschungsmoment
+        public float GetInteractTime(Character interactor) => CastSeconds;   // kurzer Zug-Moment; das Ergebnis bleibt ein Überraschungsmoment
 
         public void Interact_CastFinished(Character interactor)
         {

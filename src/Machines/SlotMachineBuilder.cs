@@ -367,7 +367,7 @@ public static class SlotMachineBuilder
         var leverGo = new GameObject("LeverPivot");
         leverGo.transform.SetParent(root.transform, false);
         leverGo.transform.localPosition = new Vector3(0.445f, 1.35f, 0f);
-        leverGo.transform.localRotation = Quaternion.Euler(-12f, 0f, 0f);
+        leverGo.transform.localRotation = Quaternion.Euler(SlotMachine.LeverIdleAngle, 0f, 0f);
         Cylinder(leverGo, "LeverArm", new Vector3(0f, 0.17f, 0f), Quaternion.identity, new Vector3(0.024f, 0.17f, 0.024f), ivory);
         Sphere(leverGo, "LeverKnob", new Vector3(0f, 0.36f, 0f), 0.1f, red);
 
