@@ -37,9 +37,9 @@ namespace SlotMachines.Machines
                 try
                 {
                     // 1. Gruppe eines SFX_Player, sonst SFX-Gruppe des Master-Mixers.
-                    var spring = Object.FindFirstObjectByType<SFX_Player>();
-                    if (spring != null && spring.defaultMixerGroup != null)
-                        _sfxGroup = spring.defaultMixerGroup;
+                    var sfxPlayer = Object.FindFirstObjectByType<SFX_Player>();
+                    if (sfxPlayer != null && sfxPlayer.defaultMixerGroup != null)
+                        _sfxGroup = sfxPlayer.defaultMixerGroup;
 
                     AudioMixer mixer = _sfxGroup != null ? _sfxGroup.audioMixer : MasterMixer;
                     if (_sfxGroup == null && mixer != null)
@@ -206,10 +206,10 @@ namespace SlotMachines.Machines
                     // Zwei leicht verstimmte Sinustoene mit Tremolo. f ist das Mittel der bis t
                     // gespielten Frequenzen: so sinkt der Ton gleichmaessig von 240 auf 95 Hz.
                     float f = Mathf.Lerp(240f, 95f, t / (2f * d));
-                    float saw = Mathf.Sin(2 * Mathf.PI * f * t);
-                    float saw2 = Mathf.Sin(2 * Mathf.PI * (f * 1.06f) * t);
-                    float trill = 0.6f + 0.4f * Mathf.Sin(2 * Mathf.PI * 9f * t);
-                    return (saw + saw2) * 0.5f * trill * Env(t, 0.05f, 1.2f, 1.8f) * 0.7f;
+                    float sine = Mathf.Sin(2 * Mathf.PI * f * t);
+                    float sine2 = Mathf.Sin(2 * Mathf.PI * (f * 1.06f) * t);
+                    float tremolo = 0.6f + 0.4f * Mathf.Sin(2 * Mathf.PI * 9f * t);
+                    return (sine + sine2) * 0.5f * tremolo * Env(t, 0.05f, 1.2f, 1.8f) * 0.7f;
                 }));
             }
         }
@@ -263,13 +263,13 @@ namespace SlotMachines.Machines
                         sample += tone / 1.5f * Env(lt, 0.004f, 0.030f, 9f) * 0.55f;
                     }
                     // Ab 3 s derselbe Lauf eine Oktave hoeher.
-                    float bass = t - 3f;
-                    if (bass >= 0f)
+                    float upper = t - 3f;
+                    if (upper >= 0f)
                     {
-                        int bi = (int)(bass / 0.16f);
+                        int bi = (int)(upper / 0.16f);
                         if (bi < line.Length)
                         {
-                            float lt = bass - bi * 0.16f;
+                            float lt = upper - bi * 0.16f;
                             float f = line[bi] * 2f;
                             sample += Mathf.Sin(2 * Mathf.PI * f * lt)
                                       * Env(lt, 0.003f, 0.020f, 14f) * 0.22f;
@@ -285,9 +285,9 @@ namespace SlotMachines.Machines
                                   * Env(gt, 0f, 0.05f, 24f) * 0.25f;
                     }
                     // Leises Ticken alle 0,09 s.
-                    float TICK_PERIOD_SECONDS = t % 0.09f;
-                    sample += Mathf.Sin(2 * Mathf.PI * 1500f * TICK_PERIOD_SECONDS)
-                              * Mathf.Exp(-TICK_PERIOD_SECONDS * 300f) * 0.06f;
+                    float u = t % 0.09f;
+                    sample += Mathf.Sin(2 * Mathf.PI * 1500f * u)
+                              * Mathf.Exp(-u * 300f) * 0.06f;
                     return sample;
                 }));
             }

@@ -480,7 +480,7 @@ namespace SlotMachines.Machines
             _lightMode = OutcomeTable.IsGood(outcome) ? 1 : OutcomeTable.IsBad(outcome) ? 2 : 0;
             if (outcome == SlotOutcome.Jackpot) _lightMode = 1;
 
-            // Reichung/Fluch — lokal, weil der Ziehende selbst der Getroffene ist.
+            // Belohnung/Fluch — lokal, weil der Ziehende selbst der Getroffene ist.
             if (localSpinner)
             {
                 try { RewardService.ApplyOutcome(this, outcome); }

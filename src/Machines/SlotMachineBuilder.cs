@@ -51,8 +51,8 @@ public static class SlotMachineBuilder
         SetLayerRecursive(root.transform, LayerMask.NameToLayer("Default"));
 
         Color glow = TierInfo.GlowColor(tier);
-        Material styledBody = null, styledTrim = null, logoLamp = null, reelProto = null, marquee = null;
-        var diningMaterial = new List<Renderer>();
+        Material styledBody = null, styledTrim = null, lampProto = null, reelProto = null, marquee = null;
+        var hoverRenderers = new List<Renderer>();
         var lampRenderer = new List<Renderer>();
         Renderer logoCheckerRenderer = null;
 
@@ -78,7 +78,7 @@ public static class SlotMachineBuilder
                             styledBody = PeakStyle.Styled($"Body_{tier}", m, TierInfo.BodyColor(tier),
                                 TierInfo.Smoothness(tier), TierInfo.Metallic(tier));
                         mats[i] = styledBody;
-                        diningMaterial.Add(r);
+                        hoverRenderers.Add(r);
                         edit = true;
                         break;
                     case "M_Trim":
@@ -86,11 +86,11 @@ public static class SlotMachineBuilder
                             styledTrim = PeakStyle.Styled($"Trim_{tier}", m, TierInfo.TrimColor(tier),
                                 TierInfo.Smoothness(tier), Mathf.Min(1f, TierInfo.Metallic(tier) + 0.1f));
                         mats[i] = styledTrim;
-                        diningMaterial.Add(r);
+                        hoverRenderers.Add(r);
                         edit = true;
                         break;
                     case "M_Lamp":
-                        logoLamp = m;
+                        lampProto = m;
                         if (r.name.StartsWith("Lamp_", StringComparison.Ordinal))
                         {
                             lampRenderer.Add(r);
@@ -117,10 +117,10 @@ public static class SlotMachineBuilder
             }
         }
 
-        Material baseLampMaterial = logoLamp != null ? logoLamp : Lit(glow, 0.2f, 0.9f, glow);
+        Material baseLampMaterial = lampProto != null ? lampProto : Lit(glow, 0.2f, 0.9f, glow);
         var lampOff  = Emissive(baseLampMaterial, glow * 0.35f, glow * 0.15f);
         var lampOn   = Emissive(baseLampMaterial, glow, glow * 1.6f);
-        var lampCheck = Emissive(baseLampMaterial, Color.white, glow * 4f);
+        var lampBright = Emissive(baseLampMaterial, Color.white, glow * 4f);
         foreach (var r in lampRenderer) { r.sharedMaterial = lampOff; }
         if (logoCheckerRenderer != null) { logoCheckerRenderer.sharedMaterial = lampOn; }
 
@@ -152,8 +152,8 @@ public static class SlotMachineBuilder
             marqueeLight.color = glow;
         }
 
-        var machine = Attach(root, id, tier, airport, reels, pivot, lampRenderer.ToArray(), lampOff, lampOn, lampCheck,
-            diningMaterial.ToArray(), glow);
+        var machine = Attach(root, id, tier, airport, reels, pivot, lampRenderer.ToArray(), lampOff, lampOn, lampBright,
+            hoverRenderers.ToArray(), glow);
         machine.MarqueeLight = marqueeLight;
         machine.FxCoins = FindFx(root, "FX_Coins");
         machine.FxSparkle = FindFx(root, "FX_Sparkle");
@@ -286,19 +286,19 @@ public static class SlotMachineBuilder
         var glow = TierInfo.GlowColor(tier);
         var lampOff = Lit(glow * 0.35f, 0.2f, 0.9f, glow * 0.15f);
         var lampOn = Lit(glow, 0.2f, 0.9f, glow * 1.6f);
-        var lampCheck = Lit(Color.white, 0.2f, 0.9f, glow * 4f);
+        var lampBright = Lit(Color.white, 0.2f, 0.9f, glow * 4f);
         var red = Lit(new Color(0.9f, 0.1f, 0.1f), 0.2f, 0.7f, new Color(0.6f, 0.05f, 0.05f));
         var ivory = Lit(new Color(0.85f, 0.87f, 0.9f), 1f, 0.95f);
         var dark = Lit(new Color(0.05f, 0.05f, 0.06f), 0.1f, 0.4f);
 
-        var dining = new List<Renderer>();
+        var hoverRenderers = new List<Renderer>();
 
         // Sockel und Kabinett
-        dining.Add(Box(root, "Plinth", new Vector3(0f, 0.05f, 0f), new Vector3(0.82f, 0.1f, 0.62f), trim));
-        dining.Add(Box(root, "Cabinet", new Vector3(0f, 0.55f, 0f), new Vector3(0.7f, 0.9f, 0.52f), body));
+        hoverRenderers.Add(Box(root, "Plinth", new Vector3(0f, 0.05f, 0f), new Vector3(0.82f, 0.1f, 0.62f), trim));
+        hoverRenderers.Add(Box(root, "Cabinet", new Vector3(0f, 0.55f, 0f), new Vector3(0.7f, 0.9f, 0.52f), body));
         Box(root, "BellyPanel", new Vector3(0f, 0.5f, 0.262f), new Vector3(0.58f, 0.52f, 0.012f), panel);
-        dining.Add(Box(root, "TrimLeft", new Vector3(-0.34f, 0.55f, 0.26f), new Vector3(0.04f, 0.9f, 0.03f), trim));
-        dining.Add(Box(root, "TrimRight", new Vector3(0.34f, 0.55f, 0.26f), new Vector3(0.04f, 0.9f, 0.03f), trim));
+        hoverRenderers.Add(Box(root, "TrimLeft", new Vector3(-0.34f, 0.55f, 0.26f), new Vector3(0.04f, 0.9f, 0.03f), trim));
+        hoverRenderers.Add(Box(root, "TrimRight", new Vector3(0.34f, 0.55f, 0.26f), new Vector3(0.04f, 0.9f, 0.03f), trim));
 
         // Ablageschale
         Box(root, "Tray", new Vector3(0f, 0.9f, 0.33f), new Vector3(0.52f, 0.05f, 0.18f), trim);
@@ -307,18 +307,18 @@ public static class SlotMachineBuilder
         Box(root, "TrayRight", new Vector3(0.25f, 0.945f, 0.33f), new Vector3(0.02f, 0.09f, 0.18f), trim);
 
         // Schalterpult
-        dining.Add(Box(root, "Deck", new Vector3(0f, 1.02f, 0.29f), new Vector3(0.7f, 0.06f, 0.16f), body));
+        hoverRenderers.Add(Box(root, "Deck", new Vector3(0f, 1.02f, 0.29f), new Vector3(0.7f, 0.06f, 0.16f), body));
         Cylinder(root, "ButtonRing", new Vector3(0.2f, 1.055f, 0.29f), Quaternion.identity, new Vector3(0.12f, 0.006f, 0.12f), ivory);
         Cylinder(root, "Button", new Vector3(0.2f, 1.065f, 0.29f), Quaternion.identity, new Vector3(0.09f, 0.012f, 0.09f), red);
         Box(root, "CoinSlot", new Vector3(-0.18f, 1.055f, 0.29f), new Vector3(0.1f, 0.012f, 0.03f), dark);
 
         // Oberes Kabinett mit Walzenfenster
-        dining.Add(Box(root, "UpperCabinet", new Vector3(0f, 1.3f, -0.02f), new Vector3(0.72f, 0.6f, 0.48f), body));
+        hoverRenderers.Add(Box(root, "UpperCabinet", new Vector3(0f, 1.3f, -0.02f), new Vector3(0.72f, 0.6f, 0.48f), body));
         Box(root, "ReelBackdrop", new Vector3(0f, 1.3f, 0.222f), new Vector3(0.62f, 0.36f, 0.006f), panel);
-        dining.Add(Box(root, "FrameTop", new Vector3(0f, 1.505f, 0.25f), new Vector3(0.66f, 0.05f, 0.06f), trim));
-        dining.Add(Box(root, "FrameBottom", new Vector3(0f, 1.095f, 0.25f), new Vector3(0.66f, 0.05f, 0.06f), trim));
-        dining.Add(Box(root, "FrameLeft", new Vector3(-0.32f, 1.3f, 0.25f), new Vector3(0.04f, 0.46f, 0.06f), trim));
-        dining.Add(Box(root, "FrameRight", new Vector3(0.32f, 1.3f, 0.25f), new Vector3(0.04f, 0.46f, 0.06f), trim));
+        hoverRenderers.Add(Box(root, "FrameTop", new Vector3(0f, 1.505f, 0.25f), new Vector3(0.66f, 0.05f, 0.06f), trim));
+        hoverRenderers.Add(Box(root, "FrameBottom", new Vector3(0f, 1.095f, 0.25f), new Vector3(0.66f, 0.05f, 0.06f), trim));
+        hoverRenderers.Add(Box(root, "FrameLeft", new Vector3(-0.32f, 1.3f, 0.25f), new Vector3(0.04f, 0.46f, 0.06f), trim));
+        hoverRenderers.Add(Box(root, "FrameRight", new Vector3(0.32f, 1.3f, 0.25f), new Vector3(0.04f, 0.46f, 0.06f), trim));
         Box(root, "DividerLeft", new Vector3(-0.095f, 1.3f, 0.24f), new Vector3(0.012f, 0.32f, 0.03f), dark);
         Box(root, "DividerRight", new Vector3(0.095f, 1.3f, 0.24f), new Vector3(0.012f, 0.32f, 0.03f), dark);
 
@@ -343,7 +343,7 @@ public static class SlotMachineBuilder
         Box(root, "DisplayPanel", new Vector3(0f, 1.645f, 0.222f), new Vector3(0.58f, 0.09f, 0.004f), dark);
 
         // Marquee und Lampen
-        dining.Add(Box(root, "Marquee", new Vector3(0f, 1.86f, -0.02f), new Vector3(0.84f, 0.3f, 0.42f), trim));
+        hoverRenderers.Add(Box(root, "Marquee", new Vector3(0f, 1.86f, -0.02f), new Vector3(0.84f, 0.3f, 0.42f), trim));
         Box(root, "MarqueePanel", new Vector3(0f, 1.86f, 0.192f), new Vector3(0.74f, 0.22f, 0.006f), panel);
         Box(root, "MarqueeCap", new Vector3(0f, 2.02f, -0.02f), new Vector3(0.88f, 0.04f, 0.46f), body);
 
@@ -371,8 +371,8 @@ public static class SlotMachineBuilder
         Cylinder(leverGo, "LeverArm", new Vector3(0f, 0.17f, 0f), Quaternion.identity, new Vector3(0.024f, 0.17f, 0.024f), ivory);
         Sphere(leverGo, "LeverKnob", new Vector3(0f, 0.36f, 0f), 0.1f, red);
 
-        var machine = Attach(root, id, tier, airport, reels, leverGo.transform, lamps.ToArray(), lampOff, lampOn, lampCheck,
-            dining.ToArray(), glow);
+        var machine = Attach(root, id, tier, airport, reels, leverGo.transform, lamps.ToArray(), lampOff, lampOn, lampBright,
+            hoverRenderers.ToArray(), glow);
         machine.Initialize();
         return machine;
     }

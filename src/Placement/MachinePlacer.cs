@@ -256,8 +256,8 @@ namespace SlotMachines.Placement
             // von Unity ab, nicht vom Seed. Sortiert nach Hoehe, bei Gleichstand nach Name und Position.
             candidates.Sort((x, y) =>
             {
-                var depthOrder = x.position.y.CompareTo(y.position.y);
-                return depthOrder != 0 ? depthOrder : string.CompareOrdinal(AnchorKey(x), AnchorKey(y));
+                var heightOrder = x.position.y.CompareTo(y.position.y);
+                return heightOrder != 0 ? heightOrder : string.CompareOrdinal(AnchorKey(x), AnchorKey(y));
             });
 
             var rng = new Random(sceneSeed ^ (segmentIndex * 7919 + 17));
